@@ -103,11 +103,15 @@ public sealed class ModbusServer : IDisposable
     public void Stop()
     {
         // Interrupt wakes Run from its infinite sleep. Join waits at most 2 seconds, and the slave
-        // is torn down afterwards in any case.
+        // is torn down afterwards in any case. Called from Run's own thread, Stop neither
+        // interrupts nor joins that thread.
         _running = false;
-        _thread.Interrupt();
+        if (Thread.CurrentThread != _thread)
+        {
+            _thread.Interrupt();
 
-        _thread.Join(2000);
+            _thread.Join(2000);
+        }
 
         StopSlave();
     }

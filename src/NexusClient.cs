@@ -116,6 +116,10 @@ namespace Synolio.NexusModbus
                                         // Lands in holding registers 1 to 4, most significant word
                                         // first.
                                         ModbusServer.Instance.Registers = new ushort[] { a, b, c, d };
+
+                                        ModbusReadEventHandler handler = OnReadNexusClient;
+                                        if (handler != null)
+                                            handler(this, rbatthour);
                                     }
                                 }
                             }
