@@ -11,10 +11,10 @@ namespace Synolio.NexusModbus.Tests
             ModbusServer.Instance.Start();
             try
             {
-                Assert.True(Support.WaitFor(() => Support.ReadServer() != null));
+                Assert.True(Support.WaitFor(() => Support.ReadServer(Support.ModbusPort) != null));
                 ModbusServer.Instance.Registers = new ushort[] { 0x1234, 0xABCD, 0, 0xFFFF };
 
-                Assert.Equal(new ushort[] { 0x1234, 0xABCD, 0, 0xFFFF }, Support.ReadServer());
+                Assert.Equal(new ushort[] { 0x1234, 0xABCD, 0, 0xFFFF }, Support.ReadServer(Support.ModbusPort));
                 Assert.Equal(new ushort[] { 0x1234, 0xABCD, 0, 0xFFFF }, ModbusServer.Instance.Registers);
             }
             finally
@@ -31,13 +31,13 @@ namespace Synolio.NexusModbus.Tests
                 ModbusServer.Instance.Start();
                 try
                 {
-                    Assert.True(Support.WaitFor(() => Support.ReadServer() != null));
+                    Assert.True(Support.WaitFor(() => Support.ReadServer(Support.ModbusPort) != null));
                 }
                 finally
                 {
                     ModbusServer.Instance.Stop();
                 }
-                Assert.Null(Support.ReadServer());
+                Assert.Null(Support.ReadServer(Support.ModbusPort));
             }
         }
     }

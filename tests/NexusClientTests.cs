@@ -15,7 +15,7 @@ namespace Synolio.NexusModbus.Tests
             try
             {
                 Assert.True(Support.WaitFor(() => Support.LogMessages().Count(m => m.StartsWith("Unable to connect to the Nexus Meter")) > failures));
-                using (new Meter(0x0102030405060708))
+                using (new Meter(0x0102030405060708, Support.NexusPort))
                 {
                     Assert.True(Support.WaitFor(() => ModbusServer.Instance.Registers.SequenceEqual(new ushort[] { 0x0102, 0x0304, 0x0506, 0x0708 })));
                 }
@@ -33,7 +33,7 @@ namespace Synolio.NexusModbus.Tests
             ulong read = 0;
             ModbusReadEventHandler handler = (sender, rwatthour) => read = rwatthour;
             NexusClient.Instance.OnReadNexusClient += handler;
-            using (new Meter(0xFEDCBA9876543210))
+            using (new Meter(0xFEDCBA9876543210, Support.NexusPort))
             {
                 ModbusServer.Instance.Start();
                 NexusClient.Instance.Start();

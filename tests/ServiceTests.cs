@@ -1,9 +1,13 @@
 using System;
-using System.Configuration.Install;
 using System.ComponentModel;
+using System.Configuration;
+using System.Configuration.Install;
+using System.Diagnostics;
+using System.IO;
 using System.Linq;
 using System.ServiceProcess;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 using Xunit;
 
@@ -13,50 +17,50 @@ namespace Synolio.NexusModbus.Tests
     public class ServiceTests
     {
         /// <summary>
-        /// Calls OnStart and OnStop as the service control manager does.
+        /// The built program with its shipped settings, under mono-service, which stands in for the
+        /// service control manager: SIGTERM asks it to stop the service. A thread's unhandled
+        /// exception ends that process, while the test host only swallows it.
         /// </summary>
-        private sealed class ControlledService : MainService
-        {
-            public void Begin()
-            {
-                OnStart(new string[0]);
-            }
-
-            public void End()
-            {
-                OnStop();
-            }
-        }
-
         [Fact]
-        public void OnStartCopiesTheMetersCounterIntoTheRegistersAndOnStopEndsBoth()
+        public void AsAServiceItServesTheMetersCounterAndLivesThroughTheStop()
         {
-            using (new Meter(0x0001000200030004))
-            {
-                ControlledService service = new ControlledService();
-                service.Begin();
-                try
-                {
-                    Assert.True(Support.WaitFor(() => ModbusServer.Instance.Registers.SequenceEqual(new ushort[] { 1, 2, 3, 4 })));
-                    Assert.Equal(new ushort[] { 1, 2, 3, 4 }, Support.ReadServer());
-                }
-                finally
-                {
-                    service.End();
-                }
+            string exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Synolio.NexusModbus.exe");
+            KeyValueConfigurationCollection settings = ConfigurationManager.OpenExeConfiguration(exe).AppSettings.Settings;
+            int modbusPort = int.Parse(settings["ModbusPort"].Value);
+            Support.LogMessages();
 
-                Assert.False(ModbusServer.Instance.IsRunning);
-                Assert.Null(Support.ReadServer());
-                string[] log = Support.LogMessages();
-                Assert.Contains(log, m => m.StartsWith("Modbus and Nexus Client Started"));
-                Assert.Contains(log, m => m.StartsWith("Modbus and Nexus Client Stopped"));
+            using (new Meter(0x0001000200030004, int.Parse(settings["nexusLoggerPort"].Value)))
+            {
+                ProcessStartInfo start = new ProcessStartInfo("mono-service", string.Format("--no-daemon -l:{0}.lock \"{1}\"", Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString()), exe));
+                start.UseShellExecute = false;
+                start.RedirectStandardError = true;
+                using (Process service = Process.Start(start))
+                {
+                    Task<string> errors = service.StandardError.ReadToEndAsync();
+                    try
+                    {
+                        Assert.True(Support.WaitFor(() => new ushort[] { 1, 2, 3, 4 }.SequenceEqual(Support.ReadServer(modbusPort) ?? new ushort[0])));
+                        Process.Start("kill", "-TERM " + service.Id).WaitForExit();
+                        Assert.True(service.WaitForExit(10000));
+                        Assert.DoesNotContain("Unhandled", errors.Result);
+                    }
+                    finally
+                    {
+                        if (!service.HasExited)
+                            service.Kill();
+                    }
+                }
             }
+
+            string[] log = Support.LogMessages();
+            Assert.Contains(log, m => m.StartsWith("Modbus and Nexus Client Started"));
+            Assert.Contains(log, m => m.StartsWith("Modbus and Nexus Client Stopped"));
         }
 
         [Fact]
         public void WithDebugFormBothRunBehindTheMessageBoxUntilItIsClicked()
         {
-            using (new Meter(0x0005000600070008))
+            using (new Meter(0x0005000600070008, Support.NexusPort))
             {
                 Exception failure = null;
                 Thread program = new Thread(() =>
@@ -72,7 +76,7 @@ namespace Synolio.NexusModbus.Tests
                 });
                 program.Start();
 
-                Assert.True(Support.WaitFor(() => new ushort[] { 5, 6, 7, 8 }.SequenceEqual(Support.ReadServer() ?? new ushort[0])));
+                Assert.True(Support.WaitFor(() => new ushort[] { 5, 6, 7, 8 }.SequenceEqual(Support.ReadServer(Support.ModbusPort) ?? new ushort[0])));
                 Form box = null;
                 Assert.True(Support.WaitFor(() => (box = Application.OpenForms.Cast<Form>().FirstOrDefault()) != null));
                 box.Invoke((Action)(() => box.AcceptButton.PerformClick()));
@@ -80,7 +84,7 @@ namespace Synolio.NexusModbus.Tests
                 Assert.True(program.Join(10000));
                 Assert.Null(failure);
                 Assert.False(ModbusServer.Instance.IsRunning);
-                Assert.Null(Support.ReadServer());
+                Assert.Null(Support.ReadServer(Support.ModbusPort));
             }
         }
 

@@ -39,6 +39,14 @@ namespace Synolio.NexusModbus.Tests
             }
         }
 
+        public static int NexusPort
+        {
+            get
+            {
+                return int.Parse(ConfigurationManager.AppSettings["nexusLoggerPort"]);
+            }
+        }
+
         public static bool WaitFor(Func<bool> condition)
         {
             for (int i = 0; i < 150; i++)
@@ -59,14 +67,14 @@ namespace Synolio.NexusModbus.Tests
         }
 
         /// <summary>
-        /// A master's read of wire addresses 0-3 from ModbusServer, or null when it can't read.
+        /// A master's read of wire addresses 0-3 from the server on port, or null when it can't read.
         /// </summary>
-        public static ushort[] ReadServer()
+        public static ushort[] ReadServer(int port)
         {
             using (ModBusReader master = new ModBusReader())
             {
                 master.IPAddress = IPAddress.Loopback;
-                master.Port = ModbusPort;
+                master.Port = port;
                 master.SetReadBlock(new ModBusBlock[] { new ModBusBlock { Reference = 0, Length = 8 } });
                 byte[] bytes = new byte[master.Length];
                 try
@@ -92,15 +100,15 @@ namespace Synolio.NexusModbus.Tests
     }
 
     /// <summary>
-    /// The meter on nexusLoggerPort: the NModbus replacement serving a counter at 2885-2888.
+    /// A meter: the NModbus replacement serving a counter at 2885-2888.
     /// </summary>
     sealed class Meter : IDisposable
     {
         private readonly ModbusTcpSlave _slave;
 
-        public Meter(ulong counter)
+        public Meter(ulong counter, int port)
         {
-            TcpListener listener = new TcpListener(IPAddress.Loopback, int.Parse(ConfigurationManager.AppSettings["nexusLoggerPort"]));
+            TcpListener listener = new TcpListener(IPAddress.Loopback, port);
             listener.Start();
             _slave = ModbusTcpSlave.CreateTcp(1, listener);
             _slave.DataStore = DataStoreFactory.CreateDefaultDataStore();
