@@ -12,10 +12,11 @@ namespace Synolio.NexusModbus.Tests
         public void WriteToLogAddsAnEntryUnderTheSourceInTheApplicationLog()
         {
             string message = "Test entry " + Guid.NewGuid();
-            Support.LogMessages();
+            int entries = Support.LogMessages().Length;
 
             Helper.WriteToLog(message, EventLogEntryType.Warning);
 
+            Assert.Equal(entries + 1, Support.LogMessages().Length);
             using (EventLog log = new EventLog("Application"))
             {
                 EventLogEntry entry = log.Entries.Cast<EventLogEntry>().Single(e => e.Message.StartsWith(message));

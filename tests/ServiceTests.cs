@@ -27,7 +27,6 @@ namespace Synolio.NexusModbus.Tests
             string exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Synolio.NexusModbus.exe");
             KeyValueConfigurationCollection settings = ConfigurationManager.OpenExeConfiguration(exe).AppSettings.Settings;
             int modbusPort = int.Parse(settings["ModbusPort"].Value);
-            Support.LogMessages();
 
             using (new Meter(0x0001000200030004, int.Parse(settings["nexusLoggerPort"].Value)))
             {

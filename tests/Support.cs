@@ -92,6 +92,8 @@ namespace Synolio.NexusModbus.Tests
 
         public static string[] LogMessages()
         {
+            if (!EventLog.Exists("Application"))
+                return new string[0];
             using (EventLog log = new EventLog("Application"))
             {
                 return log.Entries.Cast<EventLogEntry>().Where(e => e.Source == Source).Select(e => e.Message).ToArray();
