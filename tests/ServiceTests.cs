@@ -7,7 +7,6 @@ using System.IO;
 using System.Linq;
 using System.ServiceProcess;
 using System.Threading;
-using System.Threading.Tasks;
 using System.Windows.Forms;
 using Xunit;
 
@@ -35,13 +34,12 @@ namespace Synolio.NexusModbus.Tests
                 start.RedirectStandardError = true;
                 using (Process service = Process.Start(start))
                 {
-                    Task<string> errors = service.StandardError.ReadToEndAsync();
                     try
                     {
                         Assert.True(Support.WaitFor(() => new ushort[] { 1, 2, 3, 4 }.SequenceEqual(Support.ReadServer(modbusPort) ?? new ushort[0])));
                         Process.Start("kill", "-TERM " + service.Id).WaitForExit();
                         Assert.True(service.WaitForExit(10000));
-                        Assert.DoesNotContain("Unhandled", errors.Result);
+                        Assert.DoesNotContain("Unhandled", service.StandardError.ReadToEnd());
                     }
                     finally
                     {
