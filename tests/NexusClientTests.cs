@@ -1,3 +1,4 @@
+using System;
 using System.Linq;
 using Xunit;
 
@@ -9,12 +10,13 @@ namespace Synolio.NexusModbus.Tests
         [Fact]
         public void KeepsRetryingUntilTheMeterIsUp()
         {
-            int failures = Support.LogMessages().Count(m => m.StartsWith("Unable to connect to the Nexus Meter"));
+            Func<int> connectFailures = () => Support.LogMessages().Count(m => m.StartsWith("Unable to connect to the Nexus Meter"));
+            int failures = connectFailures();
             ModbusServer.Instance.Start();
             NexusClient.Instance.Start();
             try
             {
-                Assert.True(Support.WaitFor(() => Support.LogMessages().Count(m => m.StartsWith("Unable to connect to the Nexus Meter")) > failures));
+                Assert.True(Support.WaitFor(() => connectFailures() > failures));
                 using (new Meter(0x0102030405060708, Support.NexusPort))
                 {
                     Assert.True(Support.WaitFor(() => ModbusServer.Instance.Registers.SequenceEqual(new ushort[] { 0x0102, 0x0304, 0x0506, 0x0708 })));
