@@ -17,12 +17,9 @@ namespace Synolio.NexusModbus.Tests
             Helper.WriteToLog(message, EventLogEntryType.Warning);
 
             Assert.Equal(entries + 1, Support.LogMessages().Length);
-            using (EventLog log = new EventLog("Application"))
-            {
-                EventLogEntry entry = log.Entries.Cast<EventLogEntry>().Single(e => e.Message.StartsWith(message));
-                Assert.Equal(Support.Source, entry.Source);
-                Assert.Equal(EventLogEntryType.Warning, entry.EntryType);
-            }
+            EventLogEntry entry = Support.LogEntries().Single(e => e.Message.StartsWith(message));
+            Assert.Equal(Support.Source, entry.Source);
+            Assert.Equal(EventLogEntryType.Warning, entry.EntryType);
         }
 
         [Fact]

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Configuration;
 using System.Diagnostics;
 using System.IO;
@@ -90,14 +91,36 @@ namespace Synolio.NexusModbus.Tests
             }
         }
 
-        public static string[] LogMessages()
+        /// <summary>
+        /// The program's entries in the Application log. Two threads that log at once can leave
+        /// Mono's file log an empty entry, which throws when read; it is passed over.
+        /// </summary>
+        public static List<EventLogEntry> LogEntries()
         {
+            List<EventLogEntry> entries = new List<EventLogEntry>();
             if (!EventLog.Exists("Application"))
-                return new string[0];
+                return entries;
             using (EventLog log = new EventLog("Application"))
             {
-                return log.Entries.Cast<EventLogEntry>().Where(e => e.Source == Source).Select(e => e.Message).ToArray();
+                for (int i = 0; i < log.Entries.Count; i++)
+                {
+                    try
+                    {
+                        EventLogEntry entry = log.Entries[i];
+                        if (entry.Source == Source)
+                            entries.Add(entry);
+                    }
+                    catch (NullReferenceException)
+                    {
+                    }
+                }
             }
+            return entries;
+        }
+
+        public static string[] LogMessages()
+        {
+            return LogEntries().Select(e => e.Message).ToArray();
         }
     }
 
