@@ -13,7 +13,7 @@ namespace Synolio.NexusModbus
         protected override void OnStart(string[] args)
         {
             // The server starts first; until its thread creates the data store, the client's
-            // register writes fail and are dropped.
+            // register writes are dropped.
             ModbusServer.Instance.Start();
             NexusClient.Instance.Start();
 

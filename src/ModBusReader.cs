@@ -242,7 +242,8 @@ namespace Synolio.NexusModbus
                     {
                         case 3:
                             byte byteCount = _binReader.ReadByte();
-                            _binReader.Read(buffer, bufferIndex, byteCount);
+                            // ReadBytes waits for every byte of a reply that arrives in parts.
+                            Array.Copy(_binReader.ReadBytes(byteCount), 0, buffer, bufferIndex, byteCount);
                             break;
                         // 131 is 0x83, function 3 with the high bit set, which marks a Modbus
                         // exception response carrying one code byte.

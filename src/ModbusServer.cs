@@ -56,7 +56,7 @@ public sealed class ModbusServer : IDisposable
     private ushort _lastAddress;
 
     /// <summary>
-    /// TrimStart removes every leading '4' from a map address, so "40100" parses as 100.
+    /// The leading '4' of a map address is dropped, so "40100" parses as 100 and "44000" as 4000.
     /// </summary>
     private char[] param = new char[] { '4' }; // ignore unit number
 
@@ -127,7 +127,7 @@ public sealed class ModbusServer : IDisposable
             }
 
             // The store is created only after the map has loaded. Until then _data is null, and
-            // the Registers setter throws.
+            // the Registers setter drops its values.
             _data = DataStoreFactory.CreateDefaultDataStore();
             _running = true;
             StartSlave();
@@ -152,9 +152,10 @@ public sealed class ModbusServer : IDisposable
         {
             try
             {
-                // A missing or unparsable setting makes TryParse set ModbusPort to 0, which lets
-                // the system choose a free port.
-                int.TryParse(ConfigurationManager.AppSettings.Get("ModbusPort"), out ModbusPort);
+                // A missing or unparsable setting keeps the current port, 502 by default.
+                int port;
+                if (int.TryParse(ConfigurationManager.AppSettings.Get("ModbusPort"), out port))
+                    ModbusPort = port;
                 _tcpListener = new TcpListener(IPAddress.Any, ModbusPort);
                 _tcpListener.Start();
 
@@ -285,6 +286,8 @@ public sealed class ModbusServer : IDisposable
         {
             // Writes value[0] to register 1, value[1] to register 2 and so on, independent of the
             // map window. The lock keeps this atomic against the getter's copy.
+            if (_data == null)
+                return;
             lock (_data.SyncRoot)
             {
                 for (int i = 1; i <= value.Length; i++)
@@ -309,7 +312,7 @@ public sealed class ModbusServer : IDisposable
                                 "[not(@startAddress >= preceding-sibling::object/@startAddress)" +
                                 " and not(@startAddress >= following-sibling::object/@startAddress)]";
             string minAddress = nav.SelectSingleNode(queryExp).GetAttribute("startAddress", string.Empty);
-            _firstAddress = UInt16.Parse(minAddress.TrimStart(param), CultureInfo.InvariantCulture);
+            _firstAddress = UInt16.Parse(minAddress.Substring(minAddress.IndexOfAny(param) == 0 ? 1 : 0), CultureInfo.InvariantCulture);
 
             // The same test reversed selects the maximum.
             queryExp = "object[string-length(@startAddress)>0]" +
@@ -317,7 +320,7 @@ public sealed class ModbusServer : IDisposable
                         " and not(@startAddress <= following-sibling::object/@startAddress)]";
             XPathNavigator maxObject = nav.SelectSingleNode(queryExp);
             string maxAddress = maxObject.GetAttribute("startAddress", string.Empty);
-            _lastAddress = UInt16.Parse(maxAddress.TrimStart(param), CultureInfo.InvariantCulture);
+            _lastAddress = UInt16.Parse(maxAddress.Substring(maxAddress.IndexOfAny(param) == 0 ? 1 : 0), CultureInfo.InvariantCulture);
             // The window ends after the last object's child nodes: a start of 40020 with 4
             // children gives 24. Nodes of every type count, comments included.
             int childrenCount = maxObject.SelectChildren(XPathNodeType.All).Count;

@@ -24,7 +24,7 @@ namespace Synolio.NexusModbus.Tests
 
         /// <summary>
         /// Reads the blocks into buffer from a device on this machine that answers each 12-byte
-        /// request with the next reply; returns the requests.
+        /// request with the next reply, sent in two parts; returns the requests.
         /// </summary>
         private static List<byte[]> Read(ModBusBlock[] blocks, byte[] buffer, params byte[][] replies)
         {
@@ -45,7 +45,9 @@ namespace Synolio.NexusModbus.Tests
                                 read += stream.Read(request, read, 12 - read);
                             lock (requests)
                                 requests.Add(request);
-                            stream.Write(reply, 0, reply.Length);
+                            stream.Write(reply, 0, reply.Length - 2);
+                            Thread.Sleep(100);
+                            stream.Write(reply, reply.Length - 2, 2);
                         }
                         Thread.Sleep(500);
                     }
