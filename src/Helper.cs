@@ -8,9 +8,9 @@ namespace Synolio.NexusModbus
     public class Helper
     {
         /// <summary>
-        /// Entries go to the Application log under this source name.
+        /// Entries go to the Application log under the source name below.
         /// </summary>
-        private static string _logEntry = "Application";
+        private static string _logName = "Application";
         private static string _applicationName = "Synolio.NexusModbus";
 
         public static void WriteToLog(string message, EventLogEntryType type)
@@ -21,13 +21,13 @@ namespace Synolio.NexusModbus
                 // failure are swallowed, so logging never throws to the caller.
                 if (!EventLog.SourceExists(_applicationName))
                 {
-                    EventLog.CreateEventSource(_applicationName, _logEntry);
+                    EventLog.CreateEventSource(_applicationName, _logName);
                 }
 
-                using (EventLog _log = new EventLog())
+                using (EventLog log = new EventLog())
                 {
-                    _log.Source = _applicationName;
-                    _log.WriteEntry(message, type, 0, 0);
+                    log.Source = _applicationName;
+                    log.WriteEntry(message, type, 0, 0);
                 }
             }
             catch { }
