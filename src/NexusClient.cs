@@ -6,7 +6,6 @@ namespace Synolio.NexusModbus
     using System.Configuration;
     using System.Threading;
     using System.Runtime.InteropServices;
-    using Thread = System.Threading.Thread;
     using System.IO;
     using System.Diagnostics;
 
@@ -18,7 +17,7 @@ namespace Synolio.NexusModbus
     {
         private static NexusClient _instance;
         private ModBusReader _reader;
-        private DateTime _lastSample = System.DateTime.MinValue;
+        private DateTime _lastSample = DateTime.MinValue;
         private Thread _readerThread;
         private bool _running = true;
 
@@ -62,7 +61,7 @@ namespace Synolio.NexusModbus
             {
                 while (_running)
                 {
-                    DateTime now = System.DateTime.UtcNow;
+                    DateTime now = DateTime.UtcNow;
 
                     // Checks every 100 ms but samples only after more than one second. _lastSample
                     // starts at MinValue, so the first pass samples at once.
@@ -93,7 +92,7 @@ namespace Synolio.NexusModbus
                             {
                                 _reader.Read(bytes);
 
-                                ulong rbatthour = 0;
+                                ulong rwatthour = 0;
                                 
                                 using (MemoryStream ms = new MemoryStream(bytes))
                                 {
@@ -101,17 +100,17 @@ namespace Synolio.NexusModbus
                                     {
                                         // The meter sends the counter most significant byte first,
                                         // and Swap reverses all 8 bytes into host order.
-                                        rbatthour = Swap.UInt64(br.ReadUInt64());
+                                        rwatthour = Swap.UInt64(br.ReadUInt64());
 
                                         // The cast to long keeps the bit pattern, so values above
                                         // long.MaxValue still give 64 two's-complement digits.
-                                        string binRBArray = Convert.ToString((long)rbatthour, 2).PadLeft(64, '0');
+                                        string binRWArray = Convert.ToString((long)rwatthour, 2).PadLeft(64, '0');
                                         // a holds the highest 16 bits and d the lowest:
                                         // 0x0001000200030004 gives 1, 2, 3 and 4.
-                                        ushort a = Convert.ToUInt16(binRBArray.Substring(0, 16), 2);
-                                        ushort b = Convert.ToUInt16(binRBArray.Substring(16, 16), 2);
-                                        ushort c = Convert.ToUInt16(binRBArray.Substring(32, 16), 2);
-                                        ushort d = Convert.ToUInt16(binRBArray.Substring(48, 16), 2);
+                                        ushort a = Convert.ToUInt16(binRWArray.Substring(0, 16), 2);
+                                        ushort b = Convert.ToUInt16(binRWArray.Substring(16, 16), 2);
+                                        ushort c = Convert.ToUInt16(binRWArray.Substring(32, 16), 2);
+                                        ushort d = Convert.ToUInt16(binRWArray.Substring(48, 16), 2);
 
                                         // Lands in holding registers 1 to 4, most significant word
                                         // first.
@@ -119,7 +118,7 @@ namespace Synolio.NexusModbus
 
                                         ModbusReadEventHandler handler = OnReadNexusClient;
                                         if (handler != null)
-                                            handler(this, rbatthour);
+                                            handler(this, rwatthour);
                                     }
                                 }
                             }
@@ -133,7 +132,7 @@ namespace Synolio.NexusModbus
                         _lastSample = now;
                     }
 
-                    System.Threading.Thread.Sleep(100);
+                    Thread.Sleep(100);
                 }
             }
             catch (ThreadInterruptedException)
