@@ -56,9 +56,10 @@ public sealed class ModbusServer : IDisposable
     private ushort _lastAddress;
 
     /// <summary>
-    /// The leading '4' of a map address is dropped, so "40100" parses as 100 and "44000" as 4000.
+    /// The leading '4' of a map address, its unit number, is dropped, so "40100" parses as 100
+    /// and "44000" as 4000.
     /// </summary>
-    private char[] param = new char[] { '4' }; // ignore unit number
+    private char[] _unitNumber = new char[] { '4' };
 
     private ModbusServer()
     {
@@ -160,7 +161,7 @@ public sealed class ModbusServer : IDisposable
                 _tcpListener.Start();
 
                 _modbusSlave = ModbusTcpSlave.CreateTcp(UnitId, _tcpListener);
-                _modbusSlave.DataStore = this._data;
+                _modbusSlave.DataStore = _data;
                 _modbusSlave.Listen();
                 _modbusSlave.ModbusSlaveRequestReceived += new EventHandler<ModbusSlaveRequestEventArgs>(ModbusSlaveRequestReceived);
                 break;
@@ -270,7 +271,7 @@ public sealed class ModbusServer : IDisposable
                     {
                         UInt16[] allValues = new UInt16[_data.HoldingRegisters.Count];
                         _data.HoldingRegisters.CopyTo(allValues, 0);
-                        Array.Copy(allValues, (int)_firstAddress, values, 0, size);
+                        Array.Copy(allValues, _firstAddress, values, 0, size);
                     }
                 }
             }
@@ -312,7 +313,7 @@ public sealed class ModbusServer : IDisposable
                                 "[not(@startAddress >= preceding-sibling::object/@startAddress)" +
                                 " and not(@startAddress >= following-sibling::object/@startAddress)]";
             string minAddress = nav.SelectSingleNode(queryExp).GetAttribute("startAddress", string.Empty);
-            _firstAddress = UInt16.Parse(minAddress.Substring(minAddress.IndexOfAny(param) == 0 ? 1 : 0), CultureInfo.InvariantCulture);
+            _firstAddress = UInt16.Parse(minAddress.Substring(minAddress.IndexOfAny(_unitNumber) == 0 ? 1 : 0), CultureInfo.InvariantCulture);
 
             // The same test reversed selects the maximum.
             queryExp = "object[string-length(@startAddress)>0]" +
@@ -320,7 +321,7 @@ public sealed class ModbusServer : IDisposable
                         " and not(@startAddress <= following-sibling::object/@startAddress)]";
             XPathNavigator maxObject = nav.SelectSingleNode(queryExp);
             string maxAddress = maxObject.GetAttribute("startAddress", string.Empty);
-            _lastAddress = UInt16.Parse(maxAddress.Substring(maxAddress.IndexOfAny(param) == 0 ? 1 : 0), CultureInfo.InvariantCulture);
+            _lastAddress = UInt16.Parse(maxAddress.Substring(maxAddress.IndexOfAny(_unitNumber) == 0 ? 1 : 0), CultureInfo.InvariantCulture);
             // The window ends after the last object's child nodes: a start of 40020 with 4
             // children gives 24. Nodes of every type count, comments included.
             int childrenCount = maxObject.SelectChildren(XPathNodeType.All).Count;
