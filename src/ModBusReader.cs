@@ -83,15 +83,15 @@ namespace Synolio.NexusModbus
         {
             get
             {
-                ushort _length = 0;
+                ushort length = 0;
 
                 if (_readBlocks == null)
                     return 0;
 
                 foreach (ModBusBlock block in _readBlocks)
-                    _length += block.Length;
+                    length += block.Length;
 
-                return _length;
+                return length;
             }
         }
 
@@ -214,9 +214,9 @@ namespace Synolio.NexusModbus
                     _binWriter.Write((ushort)0);
                     // Counts the bytes that follow: unit (1) + function (1) + address (2) +
                     // quantity (2) = 6.
-                    _binWriter.Write(Swap.UInt16((ushort)6)); // Length
+                    _binWriter.Write(Swap.UInt16(6)); // Length
                     _binWriter.Write(_unit); 
-                    _binWriter.Write((byte)3); // Function code
+                    _binWriter.Write(ModbusServer.ReadHoldingRegisters);
                     _binWriter.Write(Swap.UInt16(block.Reference));
                     // Block length is in bytes and each register is 2 bytes, so a length of 8
                     // requests 4 registers.
@@ -231,16 +231,16 @@ namespace Synolio.NexusModbus
 
                     // Header values are read only to advance the stream; they are not compared
                     // with the request.
-                    Swap.UInt16(_binReader.ReadUInt16()); // Transaction identifier
-                    Swap.UInt16(_binReader.ReadUInt16()); // Protocol identifier
-                    Swap.UInt16(_binReader.ReadUInt16()); // Length
+                    _binReader.ReadUInt16(); // Transaction identifier
+                    _binReader.ReadUInt16(); // Protocol identifier
+                    _binReader.ReadUInt16(); // Length
 
                     _binReader.ReadByte(); // Unit identifier
                     byte functionCode = _binReader.ReadByte();
 
                     switch (functionCode)
                     {
-                        case 3:
+                        case ModbusServer.ReadHoldingRegisters:
                             byte byteCount = _binReader.ReadByte();
                             // ReadBytes waits for every byte of a reply that arrives in parts.
                             Array.Copy(_binReader.ReadBytes(byteCount), 0, buffer, bufferIndex, byteCount);
